@@ -14,16 +14,6 @@ using UnityFriend.Services;
 
 namespace UnityFriend
 {
-    public class TranslationConfig
-    {
-        public bool HasHeader { get; set; } = true;
-        public int KeyColumn { get; set; } = 0;
-        public int OriginalColumn { get; set; } = 1;
-        public int TranslatedColumn { get; set; } = 2;
-        public string Delimiter { get; set; } = ",";
-        public string Encoding { get; set; } = "utf-8";
-    }
-
     public partial class MainWindow : Window
     {
         private InstallConfig? _config;
@@ -262,46 +252,7 @@ namespace UnityFriend
                     // Multi-file mode: check all files exist
                     if (_isUnifiedConfig && _unifiedConfig != null && _unifiedConfig.IsMultiFile)
                     {
-                        int foundFiles = 0;
-                        int missingFiles = 0;
-                        
-                        foreach (var file in _unifiedConfig.Files!)
-                        {
-                            // A file entry without its own DataPath falls back to the config's
-                            // shared data folder.
-                            var fileDataPath = file.DataPath ?? _config.Data;
-                            var targetFilePath = Path.Combine(result.Path, fileDataPath, file.TargetFile);
-                            
-                            if (File.Exists(targetFilePath))
-                            {
-                                Log($"✓ {file.Label ?? file.Format}: {file.TargetFile}");
-                                foundFiles++;
-                            }
-                            else
-                            {
-                                Log($"✗ {file.Label ?? file.Format}: {targetFilePath} nenalezen");
-                                missingFiles++;
-                            }
-                        }
-
-                        // The install is allowed when at least one target file exists; missing
-                        // files are skipped during install and counted as failures.
-                        if (foundFiles > 0)
-                        {
-                            InstallButton.IsEnabled = true;
-                            if (missingFiles > 0)
-                            {
-                                SetStatus($"Nalezeno {foundFiles}/{foundFiles + missingFiles} souborů", true);
-                            }
-                            else
-                            {
-                                SetStatus("Všechny soubory nalezeny", true);
-                            }
-                        }
-                        else
-                        {
-                            SetStatus("Žádný cílový soubor nenalezen!", false);
-                        }
+                        CheckMultiFileTargets(result.Path);
                         return;
                     }
 
@@ -335,6 +286,54 @@ namespace UnityFriend
                     Log("Klikni na 'Procházet' a vyber složku hry");
                 }
             });
+        }
+
+        /// <summary>
+        /// Multi-file mode: checks that each file's target exists under the game path; used after
+        /// detection and after Browse.
+        /// </summary>
+        private void CheckMultiFileTargets(string gamePath)
+        {
+            int foundFiles = 0;
+            int missingFiles = 0;
+            
+            foreach (var file in _unifiedConfig!.Files!)
+            {
+                // A file entry without its own DataPath falls back to the config's
+                // shared data folder.
+                var fileDataPath = file.DataPath ?? _config!.Data;
+                var targetFilePath = Path.Combine(gamePath, fileDataPath, file.TargetFile);
+                
+                if (File.Exists(targetFilePath))
+                {
+                    Log($"✓ {file.Label ?? file.Format}: {file.TargetFile}");
+                    foundFiles++;
+                }
+                else
+                {
+                    Log($"✗ {file.Label ?? file.Format}: {targetFilePath} nenalezen");
+                    missingFiles++;
+                }
+            }
+
+            // The install is allowed when at least one target file exists; missing
+            // files are skipped during install and counted as failures.
+            if (foundFiles > 0)
+            {
+                InstallButton.IsEnabled = true;
+                if (missingFiles > 0)
+                {
+                    SetStatus($"Nalezeno {foundFiles}/{foundFiles + missingFiles} souborů", true);
+                }
+                else
+                {
+                    SetStatus("Všechny soubory nalezeny", true);
+                }
+            }
+            else
+            {
+                SetStatus("Žádný cílový soubor nenalezen!", false);
+            }
         }
 
         private void AutoDetectFormat(string gamePath)
@@ -417,6 +416,14 @@ namespace UnityFriend
                     _gamePath = path;
                     GamePathTextBox.Text = path;
                     Log($"Vybráno: {path}");
+
+                    // A multi-file config skips format auto-detection and checks each file's
+                    // target, as after detection.
+                    if (_isUnifiedConfig && _unifiedConfig != null && _unifiedConfig.IsMultiFile)
+                    {
+                        CheckMultiFileTargets(path);
+                        return;
+                    }
 
                     // Here the call runs on the UI thread, so its Dispatcher.Invoke calls execute
                     // inline and the config update is done before the check below reads Data and

@@ -85,6 +85,7 @@ namespace UnityFriend.Services
             bool foundI2 = false;
             int totalMonoBehaviours = 0;
             int loadedCount = 0;
+            int failedCount = 0;
 
             foreach (var info in assetsFile.GetAssetsOfType(AssetClassID.MonoBehaviour))
             {
@@ -165,9 +166,8 @@ namespace UnityFriend.Services
                 }
                 catch (Exception ex)
                 {
-                    // Failures are logged only while loadedCount is at most 10. That is the count
-                    // of successful loads, not of failures.
-                    if (loadedCount <= 10)
+                    // Only the first ten failures are logged.
+                    if (++failedCount <= 10)
                     {
                         Log($"  MonoBehaviour #{totalMonoBehaviours} skip: {ex.Message}");
                     }
@@ -191,10 +191,7 @@ namespace UnityFriend.Services
                 manager.UnloadAll();
 
                 // Zkus minimální patch
-                var minimal = new UnityMinimalPatcher();
-                minimal.OnLog += msg => Log(msg);
-                minimal.OnProgress += p => OnProgress?.Invoke(p);
-                return minimal.PatchI2Minimal(assetsPath, translations);
+                return PatchI2LocalizationRaw(assetsPath, translations);
             }
 
             // No edits means no write, so the original file stays as it was.
@@ -313,20 +310,17 @@ namespace UnityFriend.Services
                         continue;
                     }
 
-                    // ParseCsvLine drops the quote characters, so untouched fields that contained
-                    // commas or quotes are written back without their original quoting.
                     var parts = ParseCsvLine(line);
 
                     // Find translation and replace
                     if (parts.Count > 1 && transMap.TryGetValue(parts[0], out var translation))
                     {
-                        // Only the translated text is escaped. The other fields are joined back as
-                        // parsed.
-                        parts[1] = EscapeCsvField(translation);
+                        parts[1] = translation;
                         patchedCount++;
                     }
 
-                    newLines.Add(string.Join(",", parts));
+                    // Every field is escaped again, so untouched fields come out as the CSV they were.
+                    newLines.Add(string.Join(",", parts.Select(EscapeCsvField)));
 
                     // Progress
                     if (i % 100 == 0)
@@ -390,8 +384,8 @@ namespace UnityFriend.Services
             Log($"Unity verze: {assetsFile.Metadata.UnityVersion}");
             manager.LoadClassDatabaseFromPackage(assetsFile.Metadata.UnityVersion);
 
-            // ToDictionary throws on duplicate keys. The other formats let the last entry win.
-            var transMap = translations.ToDictionary(t => t.Key, t => t.Translated);
+            // With duplicate keys, the last translation wins, as in the other formats.
+            var transMap = translations.GroupBy(t => t.Key).ToDictionary(g => g.Key, g => g.Last().Translated);
 
             bool found = false;
             int patchedCount = 0;
@@ -1158,34 +1152,8 @@ namespace UnityFriend.Services
 
         #region Helper Methods
 
-        private List<string> ParseCsvLine(string line)
-        {
-            var result = new List<string>();
-            var current = new StringBuilder();
-            bool inQuotes = false;
-
-            foreach (char c in line)
-            {
-                // Quotes toggle quoting and are not kept. A doubled "" inside a field is not
-                // turned back into one quote.
-                if (c == '"')
-                {
-                    inQuotes = !inQuotes;
-                }
-                else if (c == ',' && !inQuotes)
-                {
-                    result.Add(current.ToString());
-                    current.Clear();
-                }
-                else
-                {
-                    current.Append(c);
-                }
-            }
-
-            result.Add(current.ToString());
-            return result;
-        }
+        // A doubled "" inside quotes reads as one quote, as in the legacy CSV.
+        private List<string> ParseCsvLine(string line) => CsvReader.ParseCsvLine(line, ',');
 
         private string EscapeCsvField(string field)
         {
@@ -1358,7 +1326,7 @@ namespace UnityFriend.Services
                         if (assetPatched > 0)
                         {
                             // Serializuj zpět (zachovej BOM pokud byl)
-                            string newContent = (content.StartsWith("\uFEFF") ? "\uFEFF" : "")
+                            string newContent = (content.StartsWith('\uFEFF') ? "\uFEFF" : "")
                                 + parsed.ToString(Formatting.Indented);
 
                             var newBytes = Encoding.UTF8.GetBytes(newContent);

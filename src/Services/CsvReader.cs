@@ -24,11 +24,14 @@ public class CsvReader
         string? line;
         int lineNumber = 0;
 
-        // Lines are read one at a time, so a quoted field holding a line break is split across two
-        // records and both halves are parsed as separate rows.
         while ((line = reader.ReadLine()) != null)
         {
             lineNumber++;
+
+            // A quoted field goes on across line breaks: while the quotes are unbalanced, the next
+            // line belongs to the same record.
+            while (line.Count(c => c == '"') % 2 == 1 && reader.ReadLine() is { } nextLine)
+                line += "\n" + nextLine;
 
             // Přeskočit hlavičku
             if (lineNumber == 1 && config.HasHeader)
@@ -61,7 +64,7 @@ public class CsvReader
         return entries;
     }
 
-    private List<string> ParseCsvLine(string line, char delimiter)
+    internal static List<string> ParseCsvLine(string line, char delimiter)
     {
         var result = new List<string>();
         var current = new System.Text.StringBuilder();
