@@ -403,6 +403,10 @@ namespace UnityFriend
 
         private void BrowseButton_Click(object sender, RoutedEventArgs e)
         {
+            // Without a loaded config there is no exe to look for, so Browse does nothing.
+            if (_config == null)
+                return;
+
             var dialog = new Microsoft.Win32.OpenFolderDialog
             {
                 Title = $"Vyber složku hry ({_config?.Game})"
@@ -472,6 +476,8 @@ namespace UnityFriend
             {
                 SetStatus("Instalace selhala!", false);
                 Log($"ERROR: {ex.Message}");
+                // As after a failed patch, the button is enabled again so the install can be retried.
+                InstallButton.IsEnabled = true;
             }
             finally
             {

@@ -130,7 +130,7 @@ namespace UnityFriend.Services
                     }
 
                     // Patch terms
-                    var terms = mTerms.Children;
+                    var terms = GetArrayChildren(mTerms);
                     Log($"Počet termínů: {terms.Count}");
 
                     for (int i = 0; i < terms.Count; i++)
@@ -145,9 +145,10 @@ namespace UnityFriend.Services
                             var languages = term["Languages"];
                             // Terms with fewer language entries than englishIndex are left
                             // unchanged and are not counted.
-                            if (languages != null && englishIndex < languages.Children.Count)
+                            var languageTexts = languages == null ? null : GetArrayChildren(languages);
+                            if (languageTexts != null && englishIndex < languageTexts.Count)
                             {
-                                languages.Children[englishIndex].AsString = translation;
+                                languageTexts[englishIndex].AsString = translation;
                                 patchedCount++;
                             }
                         }
@@ -230,7 +231,7 @@ namespace UnityFriend.Services
         /// </summary>
         private int FindLanguageIndex(AssetTypeValueField mLanguages, params string[] names)
         {
-            var languages = mLanguages.Children;
+            var languages = GetArrayChildren(mLanguages);
             for (int i = 0; i < languages.Count; i++)
             {
                 var lang = languages[i];
@@ -404,8 +405,10 @@ namespace UnityFriend.Services
                 var script = baseField["m_Script"].AsByteArray;
                 var content = Encoding.UTF8.GetString(script);
 
-                // Parse JSON
-                var json = JObject.Parse(content);
+                // Parse JSON; invalid JSON releases the file before the error goes on
+                JObject json;
+                try { json = JObject.Parse(content); }
+                catch (JsonException) { manager.UnloadAll(); throw; }
 
                 // Look for English language
                 var english = json["English"] as JObject
@@ -1376,8 +1379,8 @@ namespace UnityFriend.Services
 
                     // Nastav replacer na první entry v bundle
                     var dirInfo = BundleHelper.GetDirInfo(bundleInst.file, 0);
-                    dirInfo.Replacer = new ContentReplacerFromStream(
-                        File.OpenRead(tempAssetsPath), 0, -1, false);
+                    using var tempStream = File.OpenRead(tempAssetsPath);
+                    dirInfo.Replacer = new ContentReplacerFromStream(tempStream, 0, -1, false);
 
                     OnProgress?.Invoke(90);
                     Log("Zapisuji bundle...");
@@ -1391,7 +1394,8 @@ namespace UnityFriend.Services
 
                     manager.UnloadAll();
 
-                    // Úklid temp souboru
+                    // Úklid temp souboru; the stream is closed first so the delete can succeed
+                    tempStream.Dispose();
                     try { File.Delete(tempAssetsPath); } catch { }
 
                     // Nahraď originální soubor
@@ -1505,6 +1509,11 @@ namespace UnityFriend.Services
                                     dictArr[i] = translated;
                                     count++;
                                 }
+                            }
+                            else
+                            {
+                                // Objekt v array: {text: "..."}
+                                count += PatchDialogJson(dictArr[i], transMap);
                             }
                         }
                     }

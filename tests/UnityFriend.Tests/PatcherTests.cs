@@ -9,27 +9,31 @@ namespace UnityFriend.Tests;
 public class PatcherTests : TestFiles
 {
     [Theory]
-    [InlineData("English", "xx")]
-    [InlineData("Anglicky", "EN")]
-    public void I2WithAFieldTreeReplacesTheEnglishColumn(string englishName, string englishCode)
+    [InlineData("English", "xx", false)]
+    [InlineData("Anglicky", "EN", false)]
+    [InlineData("English", "en", true)]
+    public void I2WithAFieldTreeReplacesTheEnglishColumn(string englishName, string englishCode, bool wrapped)
     {
+        // A wrapped array is a field whose single "Array" child holds the elements.
+        object Array(object items) => wrapped ? new { Array = items } : items;
+        JToken Items(JToken field) => wrapped ? field["Array"]! : field;
         var path = Write("resources.assets", SerializedFile(
             MonoBehaviour(1, new { m_Name = "Other" }),
             MonoBehaviour(2, new
             {
                 m_Name = "I2Languages",
-                mLanguages = new[] { new { Name = "French", Code = "fr" }, new { Name = englishName, Code = englishCode } },
-                mTerms = new[]
+                mLanguages = Array(new[] { new { Name = "French", Code = "fr" }, new { Name = englishName, Code = englishCode } }),
+                mTerms = Array(new[]
                 {
-                    new { Term = "UI/Start", Languages = new[] { "Commencer", "Start" } },
-                    new { Term = "UI/Quit", Languages = new[] { "Quitter", "Quit" } },
-                }
+                    new { Term = "UI/Start", Languages = Array(new[] { "Commencer", "Start" }) },
+                    new { Term = "UI/Quit", Languages = Array(new[] { "Quitter", "Quit" }) },
+                })
             })));
 
         Assert.True(Patch(path, "i2", Entry("UI/Start", "Začít")));
 
         Assert.Equal("""[["Commencer","Začít"],["Quitter","Quit"]]""",
-            new JArray(Fields(File.ReadAllBytes(path), 1)["mTerms"]!.Select(t => t["Languages"])).ToString(Formatting.None));
+            new JArray(Items(Fields(File.ReadAllBytes(path), 1)["mTerms"]!).Select(t => Items(t["Languages"]!))).ToString(Formatting.None));
     }
 
     [Fact]
@@ -98,7 +102,8 @@ public class PatcherTests : TestFiles
             new() { Entry("a", "První"), Entry("a", "Á") },
             new Models.InstallConfig { Format = "json_textasset", TextAsset = "Texts" }));
 
-        Assert.Equal(JObject.Parse(expected), JObject.Parse((string)Fields(File.ReadAllBytes(path))["m_Script"]!));
+        Assert.Equal(JObject.Parse(expected).ToString(Formatting.None),
+            JObject.Parse((string)Fields(File.ReadAllBytes(path))["m_Script"]!).ToString(Formatting.None));
     }
 
     [Fact]
@@ -163,7 +168,8 @@ public class PatcherTests : TestFiles
     {
         var assets = SerializedFile(
             TextAsset(1, "readme", "Hello there, not a dialogue"),
-            TextAsset(2, "customer", """[{"speaker": "Customer", "text": "Hello there", "children": [{"text": "Bye now"}]}]"""));
+            TextAsset(2, "customer", """[{"speaker": "Customer", "text": "Hello there", "children": [{"text": "Bye now"}]}]"""),
+            TextAsset(3, "reactions", """{"PriceRejected": ["Bye now", {"text": "Hello there"}]}"""));
         var path = Write("V_release_0.data", inBundle ? Bundle(assets) : assets);
 
         Assert.True(Patch(path, "dialogue_system", Entry("k1", "Ahoj", "Hello there"), Entry("k2", "Nashle", "Bye now")));
@@ -172,6 +178,7 @@ public class PatcherTests : TestFiles
         var dialogue = JArray.Parse((string)Fields(patched, 1)["m_Script"]!);
         Assert.Equal(new[] { "Ahoj", "Nashle" }, new[] { dialogue[0]["text"], dialogue[0]["children"]![0]!["text"] }.Select(t => (string)t!));
         Assert.Equal("Hello there, not a dialogue", (string)Fields(patched, 0)["m_Script"]!);
+        Assert.Equal("""{"PriceRejected":["Nashle",{"text":"Ahoj"}]}""", JObject.Parse((string)Fields(patched, 2)["m_Script"]!).ToString(Formatting.None));
     }
 
     [Fact]
