@@ -715,7 +715,7 @@ namespace UnityFriend.Services
                         var tableName = baseField["m_Name"]?.AsString ?? "(unknown)";
                         Log($"StringTable: {tableName} (PathID: {info.PathId})");
 
-                        // Itteruj přes záznamy
+                        // Iteruj přes záznamy
                         var entries = GetArrayChildren(tableData);
                         Log($"  Záznamů v tabulce: {entries.Count}");
 
@@ -1716,8 +1716,8 @@ namespace UnityFriend.Services
         private int FindI2MonoBehaviourOffset(byte[] data)
         {
             // Hledáme serializovaný string "English" (první jazyk v languages)
-            byte[] englishZeroCnt = { 7, 0, 0, 0, 69, 110, 103, 108, 105, 115, 104 }; // len=7 "English"
-            int offset = FindBytes(data, englishZeroCnt);
+            byte[] serializedEnglish = { 7, 0, 0, 0, 69, 110, 103, 108, 105, 115, 104 }; // len=7 "English"
+            int offset = FindBytes(data, serializedEnglish);
 
             if (offset > 0)
             {
@@ -1739,11 +1739,11 @@ namespace UnityFriend.Services
             // reads that follow stay in range.
             for (int off = searchStart; off < Math.Min(searchStart + 2000000, data.Length - 100); off += 4)
             {
-                int countBytes = BitConverter.ToInt32(data, off);
+                int termCount = BitConverter.ToInt32(data, off);
 
                 // Term count typicky 500-20000 (tutorial data ~2000, celá hra ~15000+)
                 // Rozsah 500-30000 pokryje menší i velká data
-                if (countBytes >= 500 && countBytes <= 30000)
+                if (termCount >= 500 && termCount <= 30000)
                 {
                     // Zkus přečíst první term string
                     int strOff = off + 4;
@@ -1769,7 +1769,7 @@ namespace UnityFriend.Services
 
                         // Term by měl obsahovat alespoň jedno ASCII písmeno nebo "/" nebo "_"
                         bool isAscii = IsAsciiString(firstTerm);
-                        Log($"  Kandidát na offsetu {off}: count={countBytes}, key=\"{firstTerm.Substring(0, Math.Min(40, firstTerm.Length))}\", ASCII={isAscii}, termType={termType}, langCount={langCount}");
+                        Log($"  Kandidát na offsetu {off}: count={termCount}, key=\"{firstTerm.Substring(0, Math.Min(40, firstTerm.Length))}\", ASCII={isAscii}, termType={termType}, langCount={langCount}");
 
                         if (firstTerm.Length >= 2 && (isAscii || firstTerm.Contains('/') || firstTerm.Contains('_')))
                         {
