@@ -3,7 +3,7 @@ using System.IO;
 namespace UnityFriend.Services;
 
 /// <summary>
-/// Servisa za čitanje CSV souborů s překlady.
+/// Služba pro čtení CSV souborů s překlady.
 /// </summary>
 public class CsvReader
 {
