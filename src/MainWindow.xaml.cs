@@ -409,13 +409,13 @@ namespace UnityFriend
 
             var dialog = new Microsoft.Win32.OpenFolderDialog
             {
-                Title = $"Vyber složku hry ({_config?.Game})"
+                Title = $"Vyber složku hry ({_config.Game})"
             };
 
             if (dialog.ShowDialog() == true)
             {
                 var path = dialog.FolderName;
-                if (_gameDetector.VerifyGamePath(path, _config!.Exe))
+                if (_gameDetector.VerifyGamePath(path, _config.Exe))
                 {
                     _gamePath = path;
                     GamePathTextBox.Text = path;
@@ -451,7 +451,7 @@ namespace UnityFriend
                 }
                 else
                 {
-                    SetStatus($"{_config!.Exe} nenalezen!", false);
+                    SetStatus($"{_config.Exe} nenalezen!", false);
                     Log($"ERROR: {_config.Exe} nenalezen ve vybrané složce");
                 }
             }
